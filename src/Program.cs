@@ -26,7 +26,7 @@ namespace KakudaiFace
                 FileName = "a1.png"
                 
             };
-            openDialog.ShowDialog();
+            if (openDialog.ShowDialog() != DialogResult.OK) return;
             var  castImage = new Bitmap(openDialog.FileName);
 
             // Every pixel matching the top-left corner colour becomes transparent, not just the
@@ -43,7 +43,7 @@ namespace KakudaiFace
 
             openDialog.Title = "1.50,NEXT で宿帳やキャラクター情報に表示される画像を選択してください。";
             openDialog.FileName = "a2.png";
-            openDialog.ShowDialog();
+            if (openDialog.ShowDialog() != DialogResult.OK) return;
 
             var profileImage = new Bitmap(openDialog.FileName);
 
@@ -59,7 +59,7 @@ namespace KakudaiFace
             profileImage.Dispose();
             openDialog.Title = "メッセージ・セリフで表示される画像を選択してください。";
             openDialog.FileName = "a3.png";
-            openDialog.ShowDialog();
+            if (openDialog.ShowDialog() != DialogResult.OK) return;
 
             var messageImage = new Bitmap(openDialog.FileName);
 
@@ -84,7 +84,7 @@ namespace KakudaiFace
             saveDialog.DefaultExt = ".png";
             saveDialog.CheckFileExists = false;
             saveDialog.CheckPathExists = false;
-            saveDialog.ShowDialog();
+            if (saveDialog.ShowDialog() != DialogResult.OK) return;
 
             // The template bitmap itself holds the finished sheet.
             template.Save(saveDialog.FileName, ImageFormat.Png);

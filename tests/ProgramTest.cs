@@ -12,7 +12,7 @@ namespace KakudaiFace.Tests
 {
     public class ProgramTest
     {
-        // Answers each dialog, told apart by its title, once it has stood for a second:
+        // Answers each dialog, told apart by its title (a null file name cancels it), once it has stood for a second:
         // closing it while Mono still makes its thumbnails deadlocks.
         private static Timer AnswerDialogs(Dictionary<string, string> answers)
         {
@@ -28,8 +28,8 @@ namespace KakudaiFace.Tests
                     if (DateTime.Now - since < TimeSpan.FromSeconds(1)) return;
                     answers.Remove(form.Text);
                     var controls = All(form).ToList();
-                    controls.OfType<ComboBox>().First(c => c.Text.EndsWith(".png")).Text = fileName;
-                    controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+                    if (fileName != null) controls.OfType<ComboBox>().First(c => c.Text.EndsWith(".png")).Text = fileName;
+                    controls.OfType<Button>().First(b => fileName == null ? b.Text == "Cancel" : b.Text == "Open" || b.Text == "Save").PerformClick();
                     return;
                 }
             };
@@ -53,8 +53,7 @@ namespace KakudaiFace.Tests
             return path;
         }
 
-        [Fact]
-        public void MainDrawsThePickedPicturesIntoTheTemplateAndSavesThePng()
+        private static string Run(string cancelledTitle)
         {
             var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
@@ -66,6 +65,7 @@ namespace KakudaiFace.Tests
                 { "メッセージ・セリフで表示される画像を選択してください。", Picture(folder, "message.png", Color.Cyan, Color.Blue) },
                 { "出来たFace画像を出力します。", Path.Combine(folder, "sheet") },
             };
+            if (cancelledTitle != null) answers[cancelledTitle] = null;
             var workingFolder = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(folder);
             using (AnswerDialogs(answers))
@@ -73,6 +73,13 @@ namespace KakudaiFace.Tests
                 Type.GetType("KakudaiFace.Program, KakudaiFace").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             }
             Directory.SetCurrentDirectory(workingFolder);
+            return folder;
+        }
+
+        [Fact]
+        public void MainDrawsThePickedPicturesIntoTheTemplateAndSavesThePng()
+        {
+            var folder = Run(null);
 
             using (var template = new Bitmap(Path.Combine(folder, "shitaji.bmp")))
             using (var sheet = new Bitmap(Path.Combine(folder, "sheet.png")))
@@ -92,6 +99,16 @@ namespace KakudaiFace.Tests
                 }
                 Assert.Equal(template.GetPixel(300, 100).ToArgb(), sheet.GetPixel(300, 100).ToArgb());
             }
+        }
+
+        [Theory]
+        [InlineData("キャストとしてメインで表示される画像を選択してください。")]
+        [InlineData("出来たFace画像を出力します。")]
+        public void MainSavesNothingWhenADialogIsCancelled(string title)
+        {
+            var folder = Run(title);
+            Assert.False(File.Exists(Path.Combine(folder, "sheet.png")));
+            Assert.False(File.Exists(Path.Combine(folder, "a.png")));
         }
     }
 }
