@@ -24,10 +24,9 @@ namespace KakudaiFace
                 InitialDirectory = ".\\",
                 Title = "キャストとしてメインで表示される画像を選択してください。",
                 FileName = "a1.png"
-                
             };
             if (openDialog.ShowDialog() != DialogResult.OK) return;
-            var  castImage = new Bitmap(openDialog.FileName);
+            var castImage = new Bitmap(openDialog.FileName);
 
             // Every pixel matching the top-left corner colour becomes transparent, not just the
             // background around the figure, so a figure that uses that colour gets holes.
